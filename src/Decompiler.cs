@@ -51,9 +51,10 @@ namespace NeoDecompiler
             
             labels = new Dictionary<int, string>();
             references = new Dictionary<int, string>();
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
             // Проверяем существование запрошенного файла с описанием команд
-            string cmd_fn = cmd_file == "" ? Directory.GetCurrentDirectory() + "\\NeoS0M.cmd" : cmd_file;
+            string cmd_fn = cmd_file == "" ? Path.Combine(Directory.GetCurrentDirectory(), "NeoS0M.cmd") : cmd_file;
             if (File.Exists(cmd_fn))
             {
                 initialized &= LoadCommandDescriptions(cmd_fn);

@@ -1,0 +1,9 @@
+1,0,,SetVar,0,@(var),+
+2,0,,Jump,0,#
+3,0,,Print,0,$
+4,0,,ShowBlock,0,!
+5,0,,SetFloat,0,@(var),*
+6,0,,SetDate,0,@(var),+(timedate)
+7,0,,PutChars,0,~(ansi-char),~(wide-char)
+8,0,?,Call,0,#
+10,0,,End,0

@@ -1,0 +1,48 @@
+using System.Text;
+using Xunit;
+
+namespace NeoDecompiler.Tests
+{
+    public class JobTests
+    {
+        [Fact]
+        public void Job1_NoArgumentsPrintsTitleAndUsage()
+        {
+            string output = H.Run(".");
+            Assert.StartsWith("ObbeRen Neo Sign 0f Misery Decompiler 1.0 \n", output);
+            Assert.Contains("Использование:\nNeoDecompiler.exe file_in [file_out] [-descr=descr_file] [-cp=code_page] [-v]\n", output);
+        }
+
+        [Fact]
+        public void Job2_DecompilesToTheScreen()
+        {
+            int code = H.BodyStart("Main", "Data", "JTS", "LDS");
+            // LDS: an ANSI block (code page 1, length + 2, type, reserved) and, at 26, a Unicode
+            // string (code page 2, length with its terminator).
+            byte[] lds = H.Cat(1, 10, 0, 0, Encoding.ASCII.GetBytes("It's ok\x01"), (short)0,
+                               2, 7, 0, 0, Encoding.Unicode.GetBytes("Привет\0"));
+            byte[] Main(int dataLabel) => H.Cat(
+                2, (byte)7, code + 9,
+                1, (byte)7, dataLabel, (byte)1, -5L, (byte)2, 0xC000000000000000UL, (short)0x3FFF,
+                (byte)13, 26, (byte)5, 0, (byte)7, 0x80000002u, (byte)1, 130015694450060000L,
+                (byte)11, (byte)0x41, (byte)12, (short)0x416,
+                3, (byte)9, 3, (byte)9, 0x80000001u, (byte)0, (byte)10);
+            int data = code + Main(0).Length;
+            byte[] script = H.Script(new byte[] { 0x4D, 0x5A, 0, 0 },
+                ("Main", true, Main(data + 18)),
+                ("Data", false, H.Cat(new byte[16], (byte)1, (byte)2, (byte)0xAB, (byte)0xCD)),
+                ("JTS", false, H.Cat(code + 5, code + 14)),
+                ("LDS", false, lds));
+
+            string output = H.Run(H.Dir(script), "s.bin");
+
+            Assert.Contains("\n\nSECTION CODE Main\n\nJump ^.Label0\n\n^.Label0\n" +
+                "Every ^.Label1 %-5 *1.5 \"Привет\" 'It''s ok#01' _2 02.01.2013,03:04:05.6 ~A ~~Ж\n" +
+                "Call @3 @_1 $ .\n\nSECTION DATA Data\n\n" +
+                "&DB $00 $00 $00 $00 $00 $00 $00 $00 $00 $00 $00 $00 $00 $00 $00 $00\n" +
+                "&DB $01 $02\n^.Label1\n&DB $AB $CD\nДекомпиляция выполнена успешно.\n", output);
+            Assert.DoesNotContain("SECTION DATA JTS", output);
+            Assert.DoesNotContain("SECTION DATA LDS", output);
+        }
+    }
+}
