@@ -48,6 +48,7 @@ namespace NeoDecompiler
             // unusable.
             initialized = true;
             LDS_Offset = 0;
+            ScriptCodepage = code_page;
             
             labels = new Dictionary<int, string>();
             references = new Dictionary<int, string>();

@@ -11,6 +11,7 @@ namespace NeoDecompiler
             string filename_in ="", filename_out ="";
             string cmd_filename = "";
             int code_page = 1251; 
+            int names = 0;
 
             Version v = Assembly.GetExecutingAssembly().GetName().Version;
             
@@ -65,10 +66,10 @@ namespace NeoDecompiler
                 }
                 if (!argdecoded)
                 {
-                    // File names are picked by their index among all arguments, not among the
-                    // non-option ones. The input file must come first and the output file second,
-                    // and later extra names are ignored.
-                    switch (i)
+                    // File names are picked by their index among the non-option arguments. The
+                    // input file comes first and the output file second, and later extra names
+                    // are ignored.
+                    switch (names++)
                     {
                         case 0: filename_in = p; break;
                         case 1: filename_out = p; break;

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Text;
 using Xunit;
 
@@ -5,6 +6,11 @@ namespace NeoDecompiler.Tests
 {
     public class JobTests
     {
+        // Call $ !block . with the bytes E0 E1 E2 in the block: 'абв' in code page 1251.
+        static readonly byte[] BlockScript = H.Script(new byte[0],
+            ("Main", true, H.Cat(3, (byte)0, (byte)5, 0, (byte)10)),
+            ("LDS", false, H.Cat(1, 5, 0, 0, new byte[] { 0xE0, 0xE1, 0xE2, 0, 0 })));
+
         [Fact]
         public void Job1_NoArgumentsPrintsTitleAndUsage()
         {
@@ -43,6 +49,46 @@ namespace NeoDecompiler.Tests
                 "&DB $01 $02\n^.Label1\n&DB $AB $CD\nДекомпиляция выполнена успешно.\n", output);
             Assert.DoesNotContain("SECTION DATA JTS", output);
             Assert.DoesNotContain("SECTION DATA LDS", output);
+        }
+
+        [Fact]
+        public void Job3_DecompilesToAFileAsUtf16()
+        {
+            string dir = H.Dir(BlockScript);
+            string output = H.Run(dir, "-v", "s.bin", "out.txt");
+            Assert.Contains("Декомпиляция выполнена успешно.", output);
+            Assert.DoesNotContain("SECTION", output);
+            byte[] text = File.ReadAllBytes(Path.Combine(dir, "out.txt"));
+            Assert.Equal(new byte[] { 0xFF, 0xFE }, text[..2]);
+            Assert.Contains("\nSECTION CODE Main\n\nCall $ 'абв' .\n", Encoding.Unicode.GetString(text).Replace("\r\n", "\n"));
+        }
+
+        [Fact]
+        public void Job4_CommandDescriptions()
+        {
+            string dir = H.Dir(BlockScript);
+            File.Move(Path.Combine(dir, "NeoS0M.cmd"), Path.Combine(dir, "my.cmd"));
+            Assert.Contains("Файл описания команд «" + Path.Combine(dir, "NeoS0M.cmd") + "» не найден", H.Run(dir, "s.bin"));
+            Assert.Contains("Call $ 'абв' .", H.Run(dir, "s.bin", "-descr=my.cmd"));
+
+            string missing = H.Run(dir, "s.bin", "-descr=none.cmd");
+            Assert.Contains("Файл описания команд «none.cmd» не найден", missing);
+            Assert.DoesNotContain("Выполняется", missing);
+
+            File.WriteAllText(Path.Combine(dir, "bad.cmd"), "2,0,,Jump,0,#\n\nx,0,,Bad\n");
+            string bad = H.Run(dir, "s.bin", "-descr=bad.cmd");
+            Assert.Contains("Ошибка в строке 3 файла описания команд: невозможно декодировать «x,0,,Bad»", bad);
+            Assert.DoesNotContain("Выполняется", bad);
+        }
+
+        [Fact]
+        public void Job5_CodePage()
+        {
+            string dir = H.Dir(BlockScript);
+            Assert.Contains("Call $ 'рст' .", H.Run(dir, "s.bin", "-cp=866"));
+            string output = H.Run(dir, "-cp=abc", "s.bin");
+            Assert.Contains("ОШИБКА: Неверная кодовая страница. Используется кодовая страница по умолчанию (1251).", output);
+            Assert.Contains("Call $ 'абв' .", output);
         }
     }
 }
