@@ -90,5 +90,56 @@ namespace NeoDecompiler.Tests
             Assert.Contains("ОШИБКА: Неверная кодовая страница. Используется кодовая страница по умолчанию (1251).", output);
             Assert.Contains("Call $ 'абв' .", output);
         }
+
+        [Fact]
+        public void Job6_VerboseReport()
+        {
+            int code = H.BodyStart("Main", "JTS");
+            string dir = H.Dir(H.Script(new byte[4], ("Main", true, H.Cat(2, (byte)7, code)), ("JTS", false, H.Cat(code + 5))));
+            string[] report =
+            {
+                "Файл «s.bin» успешно прочитан.\nРазмер кода скрипта, байт:\t58\nСмещение кода скрипта в файле:\t4h\nКонтрольная сумма скрипта:\t",
+                "Секций в скрипте: 2\nСекция №1:Main\tСмещение:25h\tДлина:9\tТип:*CODE\nСекция №2:JTS\tСмещение:2Eh\tДлина:4\tТип:DATA\n" +
+                "\tСформирован список меток на основе JTS.\n\tВсего меток: 1, ссылок на метки: 1\n\t\tМетка: ^.Label0\t Смещение: 25h\n"
+            };
+            string verbose = H.Run(dir, "s.bin", "-v"), quiet = H.Run(dir, "s.bin");
+            foreach (string r in report)
+            {
+                Assert.Contains(r, verbose);
+                Assert.DoesNotContain(r, quiet);
+            }
+            Assert.Contains("\n^.Label0\nJump ^.Label0\n", quiet);
+        }
+
+        [Fact]
+        public void Job7_Rejections()
+        {
+            byte[] good = H.Script(new byte[0], ("Main", true, H.Cat(2, (byte)7, 5)));
+            byte[] badLength = (byte[])good.Clone(), badSignature = (byte[])good.Clone(), badChecksum = (byte[])good.Clone();
+            badLength[^1] = 1;
+            badSignature[0] = (byte)'X';
+            badChecksum[^5] ^= 1;
+            var cases = new (byte[] File, string Message)[]
+            {
+                (null, "Файл «s.bin» не найден."),
+                (new byte[33], "Файл «s.bin» не является откомпилированным скриптом Neo Sign 0f Misery."),
+                (badLength, "Файл «s.bin» не является откомпилированным скриптом Neo Sign 0f Misery."),
+                (badSignature, "Файл «s.bin» не является откомпилированным скриптом Neo Sign 0f Misery."),
+                (badChecksum, "Контрольная сумма скрипта неверна."),
+                (H.Script(new byte[10]), "Некорректный список секций в скрипте."),
+                (H.Script(new byte[0], ("JTS", false, new byte[6])), "Некорректная инфорамация в таблице меток."),
+                (H.Script(new byte[0], ("Main", true, H.Cat(99))),
+                    "Ошибка. Декомпиляция остановлена на смещении 25.\nОшибка при декомпиляции секции Main\nДекомпиляция секции невозможна.\n"),
+            };
+            foreach (var c in cases)
+            {
+                string dir = H.Dir(c.File ?? good);
+                if (c.File == null)
+                    File.Delete(Path.Combine(dir, "s.bin"));
+                string output = H.Run(dir, "s.bin");
+                Assert.Contains(c.Message, output);
+                Assert.DoesNotContain("успешно", output);
+            }
+        }
     }
 }
