@@ -55,10 +55,10 @@ namespace NeoDecompiler.Tests
         }
 
         // A new folder holding the descriptions file NeoS0M.cmd and the script s.bin.
-        public static string Dir(byte[] script, string cmd = Cmd)
+        public static string Dir(byte[] script)
         {
             string dir = Directory.CreateTempSubdirectory("neo").FullName;
-            File.WriteAllText(Path.Combine(dir, "NeoS0M.cmd"), cmd);
+            File.WriteAllText(Path.Combine(dir, "NeoS0M.cmd"), Cmd);
             File.WriteAllBytes(Path.Combine(dir, "s.bin"), script);
             return dir;
         }
