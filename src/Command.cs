@@ -427,9 +427,9 @@ namespace NeoDecompiler
                     sb.Append(String.Format("#{0:X4}", (UInt16)c));
                     continue;
                 }
-                if (c == '\"')
+                if (c == s[0])
                 {
-                    sb.Append((i == 0 || i == l - 1) ? "\"" : "\"\"");
+                    sb.Append((i == 0 || i == l - 1) ? c.ToString() : new String(c, 2));
                     continue;
                 }
 

@@ -15,6 +15,8 @@ namespace NeoDecompiler
             ih &= 0xFFFFFU;
             ih |= (uint)(mm & 0x8000) << 16;
             mm &= 0x7FFF;
+            if (mm < 0x3C00)
+                return BitConverter.Int64BitsToDouble(((Int64)(ih & 0x80000000U)) << 32);
             mm -= 0x3C00;
             ih |= (uint)(mm & 0x7FFU) << 20;
             return BitConverter.Int64BitsToDouble((((Int64)ih) << 32) + il);

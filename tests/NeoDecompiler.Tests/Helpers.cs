@@ -18,7 +18,8 @@ namespace NeoDecompiler.Tests
             "1,0,,Every,0,#,+,*,$,!,@(var),+(timedate),~(ansi-char),~(wide-char)\n" +
             "2,0,,Jump,0,#\n" +
             "3,0,?,Call,0,#\n" +
-            "4,0,,Chars,0,~(ansi-char),~(wide-char)\n";
+            "4,0,,Chars,0,~(ansi-char),~(wide-char)\n" +
+            "5,0,,Text,0,$\n";
 
         // Joins ints, uints and shorts (little-endian), longs, ulongs, bytes and byte arrays.
         public static byte[] Cat(params object[] parts)

@@ -23,16 +23,16 @@ namespace NeoDecompiler.Tests
         public void Job2_DecompilesToTheScreen()
         {
             int code = H.BodyStart("Main", "Data", "JTS", "LDS");
-            // LDS: an ANSI block (code page 1, length + 2, type, reserved) and, at 26, a Unicode
+            // LDS: an ANSI block (code page 1, length + 2, type, reserved) and, at 28, a Unicode
             // string (code page 2, length with its terminator).
-            byte[] lds = H.Cat(1, 10, 0, 0, Encoding.ASCII.GetBytes("It's ok\x01"), (short)0,
+            byte[] lds = H.Cat(1, 12, 0, 0, Encoding.ASCII.GetBytes("It's \"ok\"\x01"), (short)0,
                                2, 7, 0, 0, Encoding.Unicode.GetBytes("Привет\0"));
             byte[] Main(int dataLabel) => H.Cat(
                 2, (byte)7, code + 9,
                 1, (byte)7, dataLabel, (byte)1, -5L, (byte)2, 0xC000000000000000UL, (short)0x3FFF,
-                (byte)13, 26, (byte)5, 0, (byte)7, 0x80000002u, (byte)1, 130015694450060000L,
+                (byte)13, 28, (byte)5, 0, (byte)7, 0x80000002u, (byte)1, 130015694450060000L,
                 (byte)11, (byte)0x41, (byte)12, (short)0x416,
-                3, (byte)9, 3, (byte)9, 0x80000001u, (byte)0, (byte)10);
+                3, (byte)9, 3, (byte)9, 0x80000001u, (byte)2, 0UL, (short)0, (byte)0, (byte)10, 5, (byte)5, 0);
             int data = code + Main(0).Length;
             byte[] script = H.Script(new byte[] { 0x4D, 0x5A, 0, 0 },
                 ("Main", true, Main(data + 18)),
@@ -43,8 +43,8 @@ namespace NeoDecompiler.Tests
             string output = H.Run(H.Dir(script), "s.bin");
 
             Assert.Contains("\n\nSECTION CODE Main\n\nJump ^.Label0\n\n^.Label0\n" +
-                "Every ^.Label1 %-5 *1.5 \"Привет\" 'It''s ok#01' _2 02.01.2013,03:04:05.6 ~A ~~Ж\n" +
-                "Call @3 @_1 $ .\n\nSECTION DATA Data\n\n" +
+                "Every ^.Label1 %-5 *1.5 \"Привет\" 'It''s \"ok\"#01' _2 02.01.2013,03:04:05.6 ~A ~~Ж\n" +
+                "Call @3 @_1 *0 $ .\nText 'It''s \"ok\"#0001'\n\nSECTION DATA Data\n\n" +
                 "&DB $00 $00 $00 $00 $00 $00 $00 $00 $00 $00 $00 $00 $00 $00 $00 $00\n" +
                 "&DB $01 $02\n^.Label1\n&DB $AB $CD\nДекомпиляция выполнена успешно.\n", output);
             Assert.DoesNotContain("SECTION DATA JTS", output);
