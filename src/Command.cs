@@ -161,7 +161,7 @@ namespace NeoDecompiler
                     break;
 
                 case ptByte:
-                    if (pos <= arr.Length - 1)
+                    if (pos <= arr.Length - 2)
                     {
                         result = DecompilingCode.decompiled;
                         i = (SByte)arr[pos + 1];
@@ -217,7 +217,7 @@ namespace NeoDecompiler
                     break;
 
                 case ptByte:
-                    if (pos <= arr.Length - 1)
+                    if (pos <= arr.Length - 2)
                     {
                         result = DecompilingCode.decompiled;
                         i = arr[pos + 1];
@@ -286,7 +286,7 @@ namespace NeoDecompiler
                     break;
 
                 case ptByte:
-                    if (pos <= arr.Length - 1)
+                    if (pos <= arr.Length - 2)
                     {
                         result = DecompilingCode.decompiled;
                         i = (SByte)arr[pos + 1];

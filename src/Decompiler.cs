@@ -80,8 +80,8 @@ namespace NeoDecompiler
 
             try
             {
-                FileStream fs = new FileStream(fname, FileMode.Open, FileAccess.Read);
-                StreamReader sr = new StreamReader(fs); 
+                using FileStream fs = new FileStream(fname, FileMode.Open, FileAccess.Read);
+                using StreamReader sr = new StreamReader(fs); 
                 string curline;
                 int linecount = 0;
                 // Blank lines are skipped but still counted, so the reported line number matches
@@ -100,8 +100,6 @@ namespace NeoDecompiler
                             break;
                         }
                 }
-                sr.Dispose();
-                fs.Dispose();
             }
             catch (Exception)
             {
