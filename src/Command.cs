@@ -609,7 +609,6 @@ namespace NeoDecompiler
         {
             int p = pos;
             res = true;
-            DecompilingCode r;
             StringBuilder code = new StringBuilder(CommandName);
             p += 4;
             bool stop = false;

@@ -198,7 +198,7 @@ namespace NeoDecompiler
             // The last 4 bytes give the script length. The script is the script_len bytes just
             // before them, and anything earlier in the file is skipped. For example, a file of
             // 1000 bytes with script_len 900 puts the script at offsets 96..995.
-            int script_len = BitConverter.ToInt32(file, (int)file.Length-4);
+            int script_len = BitConverter.ToInt32(file, file.Length-4);
 
             // 20 is the smallest script: an 8-byte signature, a 4-byte section count and an 8-byte
             // checksum.
@@ -220,7 +220,7 @@ namespace NeoDecompiler
                 return DecompilingError.NOT_S0M_SCRIPT;
 
             // убеждаемся, что контрольная сумма верна
-            UInt64 checksum = CRC64.Calculate(script, 0, (int)(script.Length-8));
+            UInt64 checksum = CRC64.Calculate(script, 0, script.Length-8);
             Logger.Log(string.Format("Контрольная сумма скрипта:\t{0:X8}", checksum),false);
             // The last 8 bytes of the script store the checksum of everything before them.
             if (checksum != BitConverter.ToUInt64(script, script.Length -8))
