@@ -33,7 +33,7 @@ namespace NeoDecompiler
         // NOT_S0M_SCRIPT:      Запрошенный файл не является скриптом Sons of Misery
         // CHECKSUM_FAILED:     Контрольная сумма скрипта неверна
         // INVALID_SECTION_LIST Структура списка секций в файле скрипта не соответствует требованиям
-        // INVALID_JUMP_TABLE   В секции JTC обнаружены неверные данные
+        // INVALID_JUMP_TABLE   В секции JTS обнаружены неверные данные
         // CANT_DECOMPILE_SECTION   Невозможно декомпилировать какую-либо секцию (возможно, не загружен файл NeoS0M.cmd)
         public enum DecompilingError
         {
