@@ -18,7 +18,7 @@ namespace NeoDecompiler
             if (mm < 0x3C00)
                 return BitConverter.Int64BitsToDouble(((Int64)(ih & 0x80000000U)) << 32);
             mm -= 0x3C00;
-            ih |= (uint)(mm & 0x7FFU) << 20;
+            ih |= (mm & 0x7FFU) << 20;
             return BitConverter.Int64BitsToDouble((((Int64)ih) << 32) + il);
         }
     }
