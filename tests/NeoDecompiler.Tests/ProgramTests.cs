@@ -4,7 +4,7 @@ using Xunit;
 
 namespace NeoDecompiler.Tests
 {
-    public class JobTests
+    public class ProgramTests
     {
         // Call $ !block . with the bytes E0 E1 E2 in the block: 'абв' in code page 1251.
         static readonly byte[] BlockScript = H.Script(new byte[0],
@@ -12,7 +12,7 @@ namespace NeoDecompiler.Tests
             ("LDS", false, H.Cat(1, 5, 0, 0, new byte[] { 0xE0, 0xE1, 0xE2, 0, 0 })));
 
         [Fact]
-        public void Job1_NoArgumentsPrintsTitleAndUsage()
+        public void NoArgumentsPrintsTitleAndUsage()
         {
             string output = H.Run(".");
             Assert.StartsWith("ObbeRen Neo Sign 0f Misery Decompiler 1.0 \n", output);
@@ -20,7 +20,7 @@ namespace NeoDecompiler.Tests
         }
 
         [Fact]
-        public void Job2_DecompilesToTheScreen()
+        public void DecompilesToTheScreen()
         {
             int code = H.BodyStart("Main", "Data", "JTS", "LDS");
             // LDS: an ANSI block (code page 1, length + 2, type, reserved) and, at 28, a Unicode
@@ -52,7 +52,7 @@ namespace NeoDecompiler.Tests
         }
 
         [Fact]
-        public void Job3_DecompilesToAFileAsUtf16()
+        public void DecompilesToAFileAsUtf16()
         {
             string dir = H.Dir(BlockScript);
             string output = H.Run(dir, "-v", "s.bin", "out.txt");
@@ -64,7 +64,7 @@ namespace NeoDecompiler.Tests
         }
 
         [Fact]
-        public void Job4_CommandDescriptions()
+        public void CommandDescriptions()
         {
             string dir = H.Dir(BlockScript);
             File.Move(Path.Combine(dir, "NeoS0M.cmd"), Path.Combine(dir, "my.cmd"));
@@ -82,7 +82,7 @@ namespace NeoDecompiler.Tests
         }
 
         [Fact]
-        public void Job5_CodePage()
+        public void CodePage()
         {
             string dir = H.Dir(BlockScript);
             Assert.Contains("Call $ 'рст' .", H.Run(dir, "s.bin", "-cp=866"));
@@ -92,7 +92,7 @@ namespace NeoDecompiler.Tests
         }
 
         [Fact]
-        public void Job6_VerboseReport()
+        public void VerboseReport()
         {
             int code = H.BodyStart("Main", "JTS");
             string dir = H.Dir(H.Script(new byte[4], ("Main", true, H.Cat(2, (byte)7, code)), ("JTS", false, H.Cat(code + 5))));
@@ -112,7 +112,7 @@ namespace NeoDecompiler.Tests
         }
 
         [Fact]
-        public void Job7_Rejections()
+        public void Rejections()
         {
             byte[] good = H.Script(new byte[0], ("Main", true, H.Cat(2, (byte)7, 5)));
             byte[] badLength = (byte[])good.Clone(), badSignature = (byte[])good.Clone(), badChecksum = (byte[])good.Clone();
